@@ -21,6 +21,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		{
 			Copy(PathRegistrar.InstallFolder, Install);
 			Environment.SetEnvironmentVariable("TIMBERLINE_INSTALL", Install);
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Install, "Registry"));
 			Trace.Listeners.Add(new LogListener());
 		}
 
@@ -45,6 +46,19 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			Log.Clear();
 			AppShellForm shell = AppShellForm.Create(commandLine);
 			return shell.LoadDriver() ? shell : null;
+		}
+
+		public static AppShellForm StartAs(string user, params string[] commandLine)
+		{
+			Environment.SetEnvironmentVariable("TIMBERLINE_USER", user);
+			try
+			{
+				return Start(commandLine);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TIMBERLINE_USER", null);
+			}
 		}
 
 		public static ShellMenuItem Menu(IAppShell shell, string id)

@@ -46,16 +46,8 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		[Fact]
 		public void CanceledSignInCancelsTheLoad()
 		{
-			Environment.SetEnvironmentVariable("TIMBERLINE_USER", "nobody");
-			try
-			{
-				Assert.Null(Desk.Start("-si=" + Desk.Company("Alpha")));
-				Assert.Null(SecurityServices.CurrentUserIdentifier());
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("TIMBERLINE_USER", null);
-			}
+			Assert.Null(Desk.StartAs("nobody", "-si=" + Desk.Company("Alpha")));
+			Assert.Null(SecurityServices.CurrentUserIdentifier());
 		}
 
 		[Fact]

@@ -30,16 +30,26 @@ namespace Sage.Conversion
 
 namespace Sage.Business.Security
 {
-	/// <summary>The signed-in user and the rights that System/Users.xml gives them.</summary>
+	/// <summary>The signed-in user and the rights that System/Users.xml gives them (read anew at each question).</summary>
 	public static class DefaultSecurityManager
 	{
-		internal static XmlElement CurrentUser { get; private set; }
+		private static string _userName;
+
+		internal static XmlElement CurrentUser
+		{
+			get { return _userName == null ? null : FindUser(_userName); }
+		}
 
 		internal static XmlDocument LoadUsers()
 		{
 			XmlDocument users = new XmlDocument();
 			users.Load(Path.Combine(Paths.Accounting.SystemFolder, "Users.xml"));
 			return users;
+		}
+
+		internal static XmlElement FindUser(string name)
+		{
+			return (XmlElement)LoadUsers().SelectSingleNode("/Users/User[@Name='" + name.Replace("'", "") + "']");
 		}
 
 		public static void Initialize(object appshell)
@@ -50,27 +60,29 @@ namespace Sage.Business.Security
 		public static bool Login(string encodedUser, string encodedPassword)
 		{
 			string name = Base64Text.Decode(encodedUser);
-			XmlElement user = (XmlElement)LoadUsers().SelectSingleNode("/Users/User[@Name='" + name.Replace("'", "") + "']");
+			XmlElement user = FindUser(name);
 			if (user == null || user.GetAttribute("Password") != Base64Text.Decode(encodedPassword))
 				return false;
-			CurrentUser = user;
+			_userName = name;
 			return true;
 		}
 
 		public static void Logout()
 		{
-			CurrentUser = null;
+			_userName = null;
 		}
 
 		public static bool IsAccessAllowed(string application, string tsid)
 		{
-			return CurrentUser != null &&
-				CurrentUser.SelectSingleNode("Deny[@Application='" + application + "' and @TSID='" + tsid + "']") == null;
+			XmlElement user = CurrentUser;
+			return user != null &&
+				user.SelectSingleNode("Deny[@Application='" + application + "' and @TSID='" + tsid + "']") == null;
 		}
 
 		public static bool UserPrefersDisabled()
 		{
-			return CurrentUser != null && CurrentUser.GetAttribute("PrefersDisabled") == "true";
+			XmlElement user = CurrentUser;
+			return user != null && user.GetAttribute("PrefersDisabled") == "true";
 		}
 	}
 
@@ -145,7 +157,7 @@ namespace Sage.Windows.Forms.ActivitySecurity.STO
 			string name = Environment.GetEnvironmentVariable("TIMBERLINE_USER");
 			if (string.IsNullOrEmpty(name))
 				name = "admin";
-			XmlElement user = (XmlElement)DefaultSecurityManager.LoadUsers().SelectSingleNode("/Users/User[@Name='" + name.Replace("'", "") + "']");
+			XmlElement user = DefaultSecurityManager.FindUser(name);
 			return user != null &&
 				DefaultSecurityManager.Login(StringEncoder.EncodeKey(name), StringEncoder.EncodeKey(user.GetAttribute("Password")));
 		}
