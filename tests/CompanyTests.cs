@@ -9,15 +9,6 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 {
 	public class CompanyTests
 	{
-		private static void ChooseCompany(string title, string folder)
-		{
-			Desk.Answer(title, dialog =>
-			{
-				Desk.Find<TextBox>(dialog, t => t.Name == "Company folder:").Text = folder;
-				Desk.Click(dialog, "OK");
-			});
-		}
-
 		private static string[] TaskNames(AppShellForm shell)
 		{
 			return shell.Catalog.Tasks().Select(t => t.Text).OrderBy(t => t).ToArray();
@@ -27,7 +18,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		public void OpenCompanyMakesTheChosenFolderTheCompany()
 		{
 			AppShellForm shell = Desk.Start("-si=" + Desk.Company("Alpha"));
-			ChooseCompany("Open Company", Desk.Company("Beta"));
+			Desk.ChooseCompany("Open Company", Desk.Company("Beta"));
 
 			Desk.Menu(shell, "TIMBERLINE_OPEN_DATA_FOLDER_MENU").PerformClick();
 
@@ -47,7 +38,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			Assert.EndsWith(" - Alpha Construction", shell.Text);
 
 			bool errorShown = false;
-			ChooseCompany("Open Company", Desk.Install);
+			Desk.ChooseCompany("Open Company", Desk.Install);
 			Desk.Answer("Timberline Office Desktop", box =>
 			{
 				errorShown = true;

@@ -83,6 +83,15 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			timer.Start();
 		}
 
+		public static void ChooseCompany(string title, string folder)
+		{
+			Answer(title, dialog =>
+			{
+				Find<TextBox>(dialog, t => t.Name == "Company folder:").Text = folder;
+				Click(dialog, "OK");
+			});
+		}
+
 		public static void Click(Form form, string button)
 		{
 			Find<Button>(form, b => b.Text == button).PerformClick();

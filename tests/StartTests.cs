@@ -36,6 +36,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		public void WithoutAStartFolderTheLastCompanyOpensElseTheSelectCompanyDialog()
 		{
 			Desk.Start("-si=" + Desk.Company("Beta"));
+			Assert.Contains(Desk.Log, line => line.Contains("Typical Business Setup"));
 			Assert.EndsWith(" - Beta Builders", Desk.Start().Text);
 
 			File.Delete(Path.Combine(Desk.Install, "AppData", "LastCompany.txt"));
@@ -44,10 +45,28 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		}
 
 		[Fact]
-		public void CanceledSignInCancelsTheLoad()
+		public void CanceledSignInIncompatibleSecurityOrOutdatedClientCancelsTheLoad()
 		{
 			Assert.Null(Desk.StartAs("nobody", "-si=" + Desk.Company("Alpha")));
 			Assert.Null(SecurityServices.CurrentUserIdentifier());
+
+			string users = Path.Combine(Desk.Install, "System", "Users.xml");
+			string version = Path.Combine(Desk.Install, "Workstation", "Version.txt");
+			File.Move(users, users + ".moved");
+			try
+			{
+				Desk.Answer("Error", box => Desk.Click(box, "OK"));
+				Assert.Null(Desk.Start("-si=" + Desk.Company("Alpha")));
+				File.Move(users + ".moved", users);
+				File.WriteAllText(version, "9.7");
+				Assert.Null(Desk.Start("-si=" + Desk.Company("Alpha")));
+			}
+			finally
+			{
+				File.WriteAllText(version, "9.8");
+				if (File.Exists(users + ".moved"))
+					File.Move(users + ".moved", users);
+			}
 		}
 
 		[Fact]
@@ -105,11 +124,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		[Fact]
 		public void AdministrationToolOpensACompanyWithItsToolsMenu()
 		{
-			Desk.Answer("Open Company", dialog =>
-			{
-				Desk.Find<TextBox>(dialog, t => t.Name == "Company folder:").Text = Desk.Company("Alpha");
-				Desk.Click(dialog, "OK");
-			});
+			Desk.ChooseCompany("Open Company", Desk.Company("Alpha"));
 			AppShellForm shell = Desk.Start("-driver=SageAdminToolDriver");
 
 			Assert.False(Desk.Menu(shell, "VIEW_MENU").Visible);

@@ -32,11 +32,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		[Fact]
 		public void AdministrationToolOpensSystemAdministrationAndLogViewer()
 		{
-			Desk.Answer("Open Company", dialog =>
-			{
-				Desk.Find<TextBox>(dialog, t => t.Name == "Company folder:").Text = Desk.Company("Alpha");
-				Desk.Click(dialog, "OK");
-			});
+			Desk.ChooseCompany("Open Company", Desk.Company("Alpha"));
 			AppShellForm shell = Desk.Start("-driver=SageAdminToolDriver");
 
 			Desk.Menu(shell, "SECURITY_ADMIN_TOOL_MENU").PerformClick();
