@@ -65,7 +65,7 @@ namespace Sage.UI.AppShell
 			Text = applicationName;
 			ClientSize = new Size(640, 420);
 
-			ShellMenuItem file = AddMenu("&File", "FILE_MENU", "FILE_MENU_POPUP",
+			AddMenu("&File", "FILE_MENU", "FILE_MENU_POPUP",
 				"&New Desktop", "NEW_DESKTOP_MENU", "&Open Desktop...", "OPEN_DESKTOP_MENU", "&Save Desktop", "SAVE_DESKTOP_MENU",
 				"Save Desktop &As...", "SAVE_DESKTOP_AS_MENU", "-", null, "E&xit", "EXIT_MENU");
 			AddMenu("&View", "VIEW_MENU", null, "&Refresh", "VIEW_REFRESH_MENU");
@@ -130,7 +130,12 @@ namespace Sage.UI.AppShell
 		/// <summary>Sends a message on the local board and logs the errors that come back.</summary>
 		public string SendShellMessage(string messageId, object attachment)
 		{
-			string response = _localMessageBoard.SendMessage(new MessageTypeDescriptor(messageId).Xml, attachment);
+			return Send(_localMessageBoard, messageId, attachment);
+		}
+
+		internal static string Send(IMessageBoard board, string messageId, object attachment)
+		{
+			string response = board.SendMessage(new MessageTypeDescriptor(messageId).Xml, attachment);
 			foreach (ErrorResponse error in new MessageResponseCollection(response).Errors)
 				EventLogger.WriteMessage("AppShell", messageId + ": " + error.Message, MessageType.Error);
 			return response;
@@ -315,21 +320,14 @@ namespace Sage.UI.AppShell
 		{
 			base.OnClick(e);
 			if (_messageId != null)
-				Send(_messageId, null);
+				AppShellForm.Send(_board, _messageId, null);
 		}
 
 		protected override void OnPopup(EventArgs e)
 		{
 			base.OnPopup(e);
 			if (PopupMessageId != null)
-				Send(PopupMessageId, this);
-		}
-
-		private void Send(string messageId, object attachment)
-		{
-			string response = _board.SendMessage(new MessageTypeDescriptor(messageId).Xml, attachment);
-			foreach (ErrorResponse error in new MessageResponseCollection(response).Errors)
-				EventLogger.WriteMessage("AppShell", messageId + ": " + error.Message, MessageType.Error);
+				AppShellForm.Send(_board, PopupMessageId, this);
 		}
 
 		public void Append(IMenuItem item) { MenuItems.Add((MenuItem)item); }
