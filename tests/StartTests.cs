@@ -45,6 +45,32 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		}
 
 		[Fact]
+		public void StartFolderOpensWhenTheUserMayAccessItsCompany()
+		{
+			string working = Environment.CurrentDirectory;
+			try
+			{
+				Desk.Start("-si=" + Desk.Company("Beta"));
+				Environment.CurrentDirectory = Desk.Company("Alpha");
+				Assert.EndsWith(" - Alpha Construction", Desk.Start().Text);
+
+				bool denied = false;
+				Desk.Answer("Timberline Office Desktop", box =>
+				{
+					denied = true;
+					Desk.Click(box, "OK");
+				});
+				Environment.CurrentDirectory = Desk.Company("Beta");
+				Assert.EndsWith(" - Alpha Construction", Desk.StartAs("clerk").Text);
+				Assert.True(denied);
+			}
+			finally
+			{
+				Environment.CurrentDirectory = working;
+			}
+		}
+
+		[Fact]
 		public void CanceledSignInIncompatibleSecurityOrOutdatedClientCancelsTheLoad()
 		{
 			Assert.Null(Desk.StartAs("nobody", "-si=" + Desk.Company("Alpha")));
@@ -55,8 +81,14 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			File.Move(users, users + ".moved");
 			try
 			{
-				Desk.Answer("Error", box => Desk.Click(box, "OK"));
+				bool incompatibleShown = false;
+				Desk.Answer("Error", box =>
+				{
+					incompatibleShown = true;
+					Desk.Click(box, "OK");
+				});
 				Assert.Null(Desk.Start("-si=" + Desk.Company("Alpha")));
+				Assert.True(incompatibleShown);
 				File.Move(users + ".moved", users);
 				File.WriteAllText(version, "9.7");
 				Assert.Null(Desk.Start("-si=" + Desk.Company("Alpha")));

@@ -52,9 +52,10 @@ namespace Sage.Business.Security
 			return (XmlElement)LoadUsers().SelectSingleNode("/Users/User[@Name='" + name.Replace("'", "") + "']");
 		}
 
+		/// <summary>Starts with no user signed in.</summary>
 		public static void Initialize(object appshell)
 		{
-			LoadUsers();
+			_userName = null;
 		}
 
 		public static bool Login(string encodedUser, string encodedPassword)
