@@ -46,6 +46,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			});
 			Desk.Menu(shell, "TIMBERLINE_OPEN_DATA_FOLDER_MENU").PerformClick();
 			Assert.True(errorShown);
+			Assert.Equal(Desk.Company("Alpha"), File.ReadAllLines(Path.Combine(Desk.Install, "AppData", "LastCompany.txt"))[0]);
 		}
 
 		[Fact]

@@ -96,8 +96,6 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		[Fact]
 		public void AboutShowsTheInstallAndCompanyData()
 		{
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Timberline\Timberline Office Desktop"))
-				key.SetValue("Registered User", "Pat Builder");
 			AppShellForm shell = Desk.Start("-si=" + Desk.Company("Beta"));
 			string fields = null;
 			Desk.Answer("About Desktop", about =>
@@ -105,8 +103,22 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 				fields = Desk.Find<TextBox>(about, t => t.Name == "Fields").Text;
 				Desk.Click(about, "OK");
 			});
-
-			Desk.Menu(shell, "ABOUT_MENU").PerformClick();
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Timberline\Timberline Office Desktop"))
+			{
+				object registered = key.GetValue("Registered User");
+				key.SetValue("Registered User", "Pat Builder");
+				try
+				{
+					Desk.Menu(shell, "ABOUT_MENU").PerformClick();
+				}
+				finally
+				{
+					if (registered == null)
+						key.DeleteValue("Registered User");
+					else
+						key.SetValue("Registered User", registered);
+				}
+			}
 
 			foreach (string field in new[] { "ProductVersion: 9.8.1 ( 9.8.1 CD)", "ClientNumber: 104233", "ActivationCode: 48213507", "UseCount: 25",
 				"RegistrationName: Pat Builder", "CurrentDataFolder: " + Desk.Company("Beta") + "  (setup mode)", "DataFolderType: Sample",

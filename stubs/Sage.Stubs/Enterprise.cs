@@ -1,6 +1,7 @@
 // Stand-in for Timberline enterprise messaging (a Timberline server): the company data folders of
 // the install, the last company used (AppData/LastCompany.txt), the custom descriptions of each
-// company's Company.xml, and the Select Company and New Company dialogs.
+// company's Company.xml, and the Select Company and New Company dialogs (a new company takes the
+// install's default custom descriptions from System/NewCompany.xml).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,6 +102,7 @@ namespace Sage.Messaging
 					returnValue = XmlStringEscape.Escape(LastCompany()[0]);
 					break;
 				case EnterpriseMessageIds.DATAFOLDER_SETLAST:
+					DataFolderClass.Load(props["Folder"]);
 					Directory.CreateDirectory(Paths.Accounting.ApplicationDataFolder);
 					File.WriteAllLines(LastCompanyFile, new string[] { props["Folder"], "true" });
 					break;
@@ -224,17 +226,41 @@ namespace Sage.Messaging
 			{
 				if (_create)
 				{
+					string refusal = _folder.Text.Trim().Length == 0 ? "Enter the company folder."
+						: _name.Text.Trim().Length == 0 ? "Enter the company name."
+						: new DataFolderClass().ValidDataFolder(_folder.Text) ? "This folder already holds a company: " + _folder.Text
+						: null;
+					if (refusal == null)
+						refusal = CreateCompany();
+					if (refusal != null)
+					{
+						MessageBox.Show(this, refusal, Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+						return;
+					}
+				}
+				DialogResult = DialogResult.OK;
+			}
+
+			/// <summary>Company.xml in setup mode, with the install's default custom descriptions; null, or why it could not be made.</summary>
+			private string CreateCompany()
+			{
+				try
+				{
 					Directory.CreateDirectory(_folder.Text);
 					System.Xml.XmlDocument company = new System.Xml.XmlDocument();
-					System.Xml.XmlElement root = company.CreateElement("Company");
+					company.Load(Path.Combine(Paths.Accounting.SystemFolder, "NewCompany.xml"));
+					System.Xml.XmlElement root = company.DocumentElement;
 					root.SetAttribute("Name", _name.Text);
 					root.SetAttribute("Description", _name.Text);
 					root.SetAttribute("Type", DataFolderType.Production.ToString());
 					root.SetAttribute("SetupMode", "true");
-					company.AppendChild(root);
 					company.Save(Path.Combine(_folder.Text, DataFolderClass.CompanyFile));
+					return null;
 				}
-				DialogResult = DialogResult.OK;
+				catch (Exception error)
+				{
+					return error.Message;
+				}
 			}
 		}
 	}
