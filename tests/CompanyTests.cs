@@ -96,16 +96,16 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 		{
 			string folder = Desk.Company("Rules");
 			Directory.CreateDirectory(folder);
-			string[] words = { "job", "bus", "class", "box", "batch", "company", "day", "foreman", "bay window", "cost code" };
+			string[] words = { "job", "bus", "class", "box", "batch", "company", "day", "foreman", "bay window", "cost code", "sales" };
 			File.WriteAllText(Path.Combine(folder, "Company.xml"), "<Company Name=\"Rules\" Description=\"\" Type=\"Test\" SetupMode=\"false\">" +
 				string.Concat(words.Select((w, i) => string.Format("<CustomDescription Field=\"{0}\" Section=\"0\" Text=\"{1}\" />", i + 1, w))) +
 				"<CustomDescription Field=\"1\" Section=\"2\" Text=\"phase\" /></Company>");
 			AppShellForm shell = Desk.Start("-si=" + folder);
 
 			string response = shell.LocalMessageBoard.SendMessage(new MessageTypeDescriptor("GET_CUSTOM_TASKITEM_NAME").Xml,
-				"[1P] [2P] [3P] [4P] [5P] [6P] [7P] [8P] [9P] [10A] [10I] [10F] [1.2F] [1.2PA] [99] [x]");
+				"[1P] [2P] [3P] [4P] [5P] [6P] [7P] [8P] [9P] [10A] [10I] [10F] [1.2F] [1.2PA] [99] [x] [11P] [1]/[10]");
 
-			Assert.Equal("jobs buses classes boxes batches companies days foremen bay windows COST CODE Cost Code Cost code Phase PHASES  x",
+			Assert.Equal("jobs buses classes boxes batches companies days foremen bay windows COST CODE Cost Code Cost code Phase PHASES  x sales job/cost code",
 				Sage.Xml.XmlStringEscape.UnEscape(new MessageResponseCollection(response).ReturnValue("CustomName")));
 		}
 	}

@@ -113,6 +113,8 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 				Assert.NotNull(shell);
 				Assert.Contains(Desk.Log, line => line.Contains("Sage Desktop Extensions can not be loaded."));
 				Assert.Null(Desk.Menu(shell, "TIMBERLINE_DATA_FOLDER_MENU"));
+				Assert.NotNull(Desk.Menu(shell, "NEW_DESKTOP_MENU"));
+				Assert.DoesNotContain(Desk.Log, line => line.Contains("removing Timberline menu extensions"));
 			}
 			finally
 			{

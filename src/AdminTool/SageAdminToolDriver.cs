@@ -252,7 +252,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 		{
 			get
 			{
-				return "<AppDriver ActivationType=\"DOT_NET\" Assembly=\"tsDesktopDriver\" Type=\"Sage.ApplicationServices.UI.Desktop.DesktopDriver\"/>";
+				return "<AppDriver ActivationType=\"DOT_NET\" Assembly=\"tsDesktopDriver\" Type=\"Sage.ApplicationServices.UI.Desktop.SageAdminToolDriver\"/>";
 			}
 		}
 	}

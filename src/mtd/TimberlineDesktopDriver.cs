@@ -102,7 +102,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 			get
 			{
 				return "<AppDriver ActivationType=\"DOT_NET\" Assembly=\"tsDesktopDriver\" " +
-					"Type=\"Sage.ApplicationServices.UI.Desktop.DesktopDriver\"/>";
+					"Type=\"Sage.ApplicationServices.UI.Desktop.TimberlineDesktopDriver\"/>";
 			}
 		}
 
@@ -668,6 +668,10 @@ namespace Sage.ApplicationServices.UI.Desktop
 		{
 			IParentMenuItem fileMenu = (IParentMenuItem) _appshell.MainMenu.GetMenuItem(FILE_MENU);
 			int idx = fileMenu.IndexOf(DATA_FOLDER_MENU);
+			if (idx < 0)
+			{
+				return;
+			}
 			fileMenu.RemoveAt(idx+1);
 			fileMenu.RemoveAt(idx);
 		}
@@ -692,6 +696,10 @@ namespace Sage.ApplicationServices.UI.Desktop
         {
             IParentMenuItem toolsMenu = (IParentMenuItem)_appshell.MainMenu.GetMenuItem(TOOLS_MENU);
             int idx = toolsMenu.IndexOf(SECURITY_ADMIN_TOOL_MENU);
+            if (idx < 0)
+            {
+                return;
+            }
             toolsMenu.RemoveAt(idx);
         }
 		#endregion Menu methods

@@ -88,7 +88,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 		{
 			string newName = originalName;
 
-			Regex rgxToken = new Regex(@"\[\S*\]", RegexOptions.Compiled);
+			Regex rgxToken = new Regex(@"\[\S*?\]", RegexOptions.Compiled);
 
 			MatchCollection matches = rgxToken.Matches(newName);
 
@@ -251,7 +251,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 			}
 
 			// rule 5
-			else if (c1st != '?')
+			else if (c1st != '?' && c1st != 's')
 			{
 				sb.Append("s");
 			}
