@@ -189,12 +189,12 @@ namespace Sage.ApplicationServices.UI.Desktop
 			//Initialize the factory by passing it the appshell reference. 
 			taskreferenceFactory.Initialize(_appshell);
 
-			ITask newUserMgmtTask = taskreferenceFactory.CreateTaskReference(taskXmlDoc.OuterXml);
+			ITask logViewerTask = taskreferenceFactory.CreateTaskReference(taskXmlDoc.OuterXml);
 
-			if(newUserMgmtTask != null)
+			if(logViewerTask != null)
 			{
 				//Execute the task
-				newUserMgmtTask.Execute();
+				logViewerTask.Execute();
 			}
 		}
 

@@ -350,8 +350,7 @@ namespace Sage.ApplicationServices.UI.Desktop
                 string message = string.Format("An error occurred retrieving Timberline security credentials. " +
                     "Details: {0}", ex.Message);
                 ErrorTrace.WriteLine(this, message);
-                LoadCanceledException e = new LoadCanceledException(message, ex);
-                throw e;
+                throw new LoadCanceledException(message, ex);
             }
         }
 
@@ -1079,8 +1078,7 @@ namespace Sage.ApplicationServices.UI.Desktop
             TSApplicationData aboutBoxInfo = new TSApplicationData();
             aboutBoxInfo.ProductName = "Desktop";
 
-            string cdVersion = string.Format("{0} ( {1} CD)", CDVersion, CDVersion);
-            aboutBoxInfo.ProductVersion = cdVersion;
+            aboutBoxInfo.ProductVersion = string.Format("{0} ( {1} CD)", CDVersion, CDVersion);
             aboutBoxInfo.CDVersion = CDVersion;
             aboutBoxInfo.SuiteVersion = AssemblyFileVersion;
             aboutBoxInfo.CopyrightYears = "2012";
@@ -1092,10 +1090,10 @@ namespace Sage.ApplicationServices.UI.Desktop
             regKey = regKey.OpenSubKey(@"Software\Timberline\Timberline Office Desktop");
             if (regKey != null)
             {
-                object preferencesPath = regKey.GetValue("Registered User");
-                if (preferencesPath != null)
+                object registeredUser = regKey.GetValue("Registered User");
+                if (registeredUser != null)
                 {
-                    aboutBoxInfo.RegistrationName = preferencesPath.ToString();
+                    aboutBoxInfo.RegistrationName = registeredUser.ToString();
                 }
             }
             aboutBoxInfo.UseCount = (int)reader.NumUses;
@@ -1240,10 +1238,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 
         void OnUpdateWindowTitle(object Sender, TitleUpdateEventArgs args)
         {
-            string NewWindowTitle = (string)args.NewWindowTitle;
-            NewWindowTitle = NewWindowTitle + " - ";
-            NewWindowTitle = NewWindowTitle + string.Format("{0}", SelectedCompanyName());
-            args.NewWindowTitle = NewWindowTitle;
+            args.NewWindowTitle = args.NewWindowTitle + " - " + SelectedCompanyName();
         }
 
         string SelectedCompanyName()
@@ -1431,8 +1426,7 @@ namespace Sage.ApplicationServices.UI.Desktop
         {
             if ( !SSVAppStartupChecker.Exec() )
             {
-                LoadCanceledException ex = new LoadCanceledException( "Sage System Verifier found an invalid system setup." );
-                throw( ex );
+                throw new LoadCanceledException( "Sage System Verifier found an invalid system setup." );
             }
         }
 
