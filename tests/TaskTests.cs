@@ -54,18 +54,26 @@ namespace Sage.ApplicationServices.UI.Desktop.Tests
 			{
 				Desk.Answer("Finished", box => Desk.Click(box, "OK"));
 				Desk.Menu(shell, "INTERNAL_TASK_INFO_TOOL_MENU").PerformClick();
+
+				XmlDocument catalog = new XmlDocument();
+				catalog.LoadXml(File.ReadAllText(Path.Combine(folder, @"c:\DesktopTaskInformation.xml")));
+				Assert.Equal("Sage Timberline Office", catalog.SelectSingleNode("/Catalog/Folder/@name").Value);
+				Assert.Equal("jobs", catalog.SelectSingleNode("//Folder[@name='Job Cost']/Task[@id='JC-1000']/@name").Value);
+				Assert.Equal(5, catalog.SelectNodes("//Task").Count);
+				Assert.Null(catalog.SelectSingleNode("//Folder[@name='My Tasks']"));
+
+				// A task that the catalog can't name fails the export, which then isn't shown as finished.
+				((CatalogFolder)shell.Catalog.CatalogNodes[0]).SubNodes.Add(new CatalogTask { Text = "Missing" });
+				bool finished = false;
+				Desk.Answer("Finished", box => { finished = true; Desk.Click(box, "OK"); });
+				Desk.Menu(shell, "INTERNAL_TASK_INFO_TOOL_MENU").PerformClick();
+				Assert.False(finished);
+				Assert.Contains(Desk.Log, line => line.Contains("INTERNAL_TASK_INFO_TOOL_MENU: "));
 			}
 			finally
 			{
 				Environment.CurrentDirectory = working;
 			}
-
-			XmlDocument catalog = new XmlDocument();
-			catalog.LoadXml(File.ReadAllText(Path.Combine(folder, @"c:\DesktopTaskInformation.xml")));
-			Assert.Equal("Sage Timberline Office", catalog.SelectSingleNode("/Catalog/Folder/@name").Value);
-			Assert.Equal("jobs", catalog.SelectSingleNode("//Folder[@name='Job Cost']/Task[@id='JC-1000']/@name").Value);
-			Assert.Equal(5, catalog.SelectNodes("//Task").Count);
-			Assert.Null(catalog.SelectSingleNode("//Folder[@name='My Tasks']"));
 		}
 
 		[Fact]

@@ -51,6 +51,7 @@ namespace Sage.ApplicationServices.UI.Desktop.Internal
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

@@ -1095,6 +1095,7 @@ namespace Sage.ApplicationServices.UI.Desktop
                 {
                     aboutBoxInfo.RegistrationName = registeredUser.ToString();
                 }
+                regKey.Close();
             }
             aboutBoxInfo.UseCount = (int)reader.NumUses;
             aboutBoxInfo.LicenseRTFPath = Paths.Accounting.MiscellaneousFolderItem("license.rtf");
